@@ -125,7 +125,7 @@ namespace cli
                     Int32 Count = 0;
                     Int32 retval = WTSEnumerateSessions(server, 0, 1, ref ppSessionInfo, ref Count);
                     Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                    int lpitem = (Int32)ppSessionInfo;
+                    long lpitem = (Int64)ppSessionInfo;
                     uint bytes = 0;
 
                     if (retval != 0)
