@@ -323,6 +323,13 @@ namespace cli
                 hash_old = "";
                 System.IO.File.CreateText (state_file).Close();
             }
+            string [] hash = hash_old.Split ('#');
+            if (hash.Length >= 3)
+            {
+                domain_old   = hash[0];
+                group_old    = hash[1];
+                username_old = hash[2];
+            }
 
             ValidSession = Users_Logins.GetUsers ("localhost");
             string conlogonid = Get_Console_User_ID ();
