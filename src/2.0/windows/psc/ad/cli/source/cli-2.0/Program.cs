@@ -202,8 +202,8 @@ namespace cli
                                            string domainname, string displayname)
         {
             displayname = displayname.Replace( " ", "#" );
-            string arg_line            = "--core ad " + proc + " --user=" + username + " --group=" + groupname +
-                                         " --domain=" + domainname +  " --display=" + displayname;
+            string arg_line            = "--core ad " + proc + " --user=" + Quote_Arg (username) + " --group=" + Quote_Arg (groupname) +
+                                         " --domain=" + Quote_Arg (domainname) +  " --display=" + Quote_Arg (displayname);
 
             System.Diagnostics.Process Run;
             System.Diagnostics.ProcessStartInfo RS         = new System.Diagnostics.ProcessStartInfo();
@@ -216,6 +216,12 @@ namespace cli
                                    Run.Start();
            
             return 0;
+        }
+
+        public static string Quote_Arg (string arg)
+        {
+            arg = System.Text.RegularExpressions.Regex.Replace (arg ?? "", @"(\\*)""", @"$1$1\""");
+            return "\"" + System.Text.RegularExpressions.Regex.Replace (arg, @"(\\+)$", "$1$1") + "\"";
         }
 
         public static string Get_Console_User_Name ()
