@@ -1,7 +1,7 @@
 /* Stand-in for Windows' Terminal Services API (wtsapi32.dll), for running cli under Mono on Linux.
  * It answers the five calls that Program.cs declares from the sessions file named in WTS_SESSIONS,
  * one session a line: ID STATION DOMAIN USER (e.g. "1 console WORKGROUP alice").
- * Built by stubs/run as libwtsapi32.so, with libWtsapi32.so linked to it. */
+ * Built by stubs/run as libwtsapi32.so. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>

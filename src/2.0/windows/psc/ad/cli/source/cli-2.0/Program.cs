@@ -96,7 +96,7 @@ namespace cli
             [System.Runtime.InteropServices.DllImport("wtsapi32.dll")]
             static extern void WTSFreeMemory(IntPtr pMemory);
             
-            [System.Runtime.InteropServices.DllImport("Wtsapi32.dll")]
+            [System.Runtime.InteropServices.DllImport("wtsapi32.dll")]
             static extern bool WTSQuerySessionInformation(System.IntPtr hServer, int sessionId, WTS_INFO_CLASS wtsInfoClass, out System.IntPtr ppBuffer, out uint pBytesReturned);
 
             static public IntPtr OpenServer(string Name)
