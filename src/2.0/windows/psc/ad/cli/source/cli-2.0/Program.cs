@@ -101,8 +101,7 @@ namespace cli
 
             static public IntPtr OpenServer(string Name)
             {
-                IntPtr server = WTSOpenServer(Name);
-                return server;
+                return WTSOpenServer(Name);
             }
 
             static public void CloseServer(IntPtr ServerHandle)
@@ -112,9 +111,7 @@ namespace cli
 
             public static IEnumerable<Users_Info> GetUsers(string ServerName)
             {
-                IntPtr server = IntPtr.Zero;
-                List<string> ret = new List<string>();
-                server = OpenServer(ServerName);
+                IntPtr server = OpenServer(ServerName);
 
                 try
                 {
@@ -181,8 +178,7 @@ namespace cli
 
         public static int Send_Msg_to_PSC (string proc, string msg)
         {
-            string arg_line            = "";
-            arg_line = "--core ad " + proc +
+            string arg_line = "--core ad " + proc +
                        " --message=" + msg.Replace( " ", "#" );
 
             System.Diagnostics.Process Run;
@@ -249,9 +245,9 @@ namespace cli
 
                 if (q_array.Length == 4)
                 {
-                  if (q_array[1].ToString() != "")
+                  if (q_array[1] != "")
                   {
-                     return q_array[1].ToString();
+                     return q_array[1];
                   }
                 }
               }
@@ -284,9 +280,9 @@ namespace cli
 
                 if (q_array.Length == 4)
                 {
-                  if (q_array[1].ToString() != "")
+                  if (q_array[1] != "")
                   {
-                     return q_array[2].ToString();
+                     return q_array[2];
                   }
                 }
               }
@@ -339,10 +335,9 @@ namespace cli
 
             ValidSession = Users_Logins.GetUsers ("localhost");
             string conlogonid = Get_Console_User_ID ();
-            bool IsValidLogin = false;
             foreach (Users_Info session in ValidSession)
             {
-                if (conlogonid.ToString() == session.SessionID.ToString())
+                if (conlogonid == session.SessionID.ToString())
                 {
                     try
                     {
@@ -359,18 +354,16 @@ namespace cli
                     }
                 
                    username_cur    = session.User.ToString();
-                   IsValidLogin    = true;
                 break;
                 }
-                else IsValidLogin = false;
             }
 
-            if (username_cur == null || username_cur.ToString() == "")
+            if (username_cur == null || username_cur == "")
             {
                if (System.IO.File.Exists (state_file))
                {
                   hash_cur  = System.IO.File.ReadAllText (state_file);
-                  if (hash_cur.ToString() == "")
+                  if (hash_cur == "")
                   {
                      Log_Write( "Active user not found." );
                      Environment.Exit(1);
